@@ -10,7 +10,6 @@ using System.Drawing;
 using System.Text.RegularExpressions;
 using System.IO;
 using BEHC32Viewer;
-using vcCommon;
 
 #region GUID section
 namespace BEHCCDC32 {

@@ -10,7 +10,6 @@ using System.Drawing;
 using System.Xml.XPath;
 using FENLEVEL.VC.Common;
 using BEHC32Client;
-using evohtmltopdf;
 
 
 namespace BEHCCDC32

@@ -480,7 +480,7 @@ namespace BEHCCDC32
 			// Each returned line is caret-delimited: field 0 the visit string, 1 the location, 2 a
 			// FileMan date/time, 3 the status. Lines without a valid date in field 2 are skipped,
 			// as range generation needs the date.
-			BEHC32Client.RPCs.CallRPCList(rpcName, out listVisits, p);
+			RPCs.CallRPCList(rpcName, out listVisits, p);
 			foreach (string visitstr in listVisits)
 			{
 				visit = visitstr.Split('^');
