@@ -437,9 +437,9 @@ namespace BEHCCDC32
 					btnSelectExit.Enabled = false;
 					btnSelectExit.Refresh();
 					// The rebuild always asks for a full document for the patient whatever row was
-					// clicked, and only the grid row is refreshed; holdInfo keeps the earlier
-					// entry for that index.
+					// clicked; the grid row and its holdInfo entry both take the rebuilt document.
 					DocumentInformation updatedInfo = traffic.GenerateFullDocumentForPatient(patientId);
+					holdInfo[updateIndex] = updatedInfo;
 					FormatDocumentRow(updatedInfo, updateIndex);                    
 					dgvDocSelection.Update();
 					btnSelectExit.Enabled = true;
@@ -588,8 +588,8 @@ namespace BEHCCDC32
             dgvDocSelection.Rows[ndx].Cells["colPatientId"].Value = display.PatientId;
             dgvDocSelection.Rows[ndx].Cells["colInternal"].Value = display.Classification;
             dgvDocSelection.Rows[ndx].Cells["colDocumentType"].Value = display.DocumentType;
-            // Both type columns are filled from the same DocumentType value.
-            dgvDocSelection.Rows[ndx].Cells["colDocumentTypeSpecified"].Value = display.DocumentType;
+            // Whether the service specified the document's type.
+            dgvDocSelection.Rows[ndx].Cells["colDocumentTypeSpecified"].Value = display.DocumentTypeSpecified;
             dgvDocSelection.Rows[ndx].Cells["colGendDate"].Value = display.GeneratedDate;
             dgvDocSelection.Rows[ndx].Cells["colDateRange"].Value = display.DateRange;
             // The caption placed here decides whether the button in this row triggers a rebuild.

@@ -17,7 +17,8 @@ namespace Tests
     /// <summary>
     /// Runs every test on one UI thread, in a folder of its own (the viewer's temp files land in the
     /// current folder), and answers the modal dialogs that the code under test opens: each new one
-    /// goes to the next step a test queued, or else a message box is closed with OK and any other
+    /// goes to the next step a test queued (a step that fails
+    /// fails the test and cancels its dialog), or else a message box is closed with OK and any other
     /// dialog cancelled. Every message box's text is kept in Messages.
     /// </summary>
     internal static class Ui
@@ -26,6 +27,7 @@ namespace Tests
         private static readonly Queue<Action<Form>> steps = new Queue<Action<Form>>();
         private static readonly HashSet<Form> seen = new HashSet<Form>();
         private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        private static Exception stepError;
 
         static Ui()
         {
@@ -48,10 +50,12 @@ namespace Tests
                 work.Add(() => {
                     Messages.Clear();
                     steps.Clear();
+                    stepError = null;
                     try {
                         test();
+                        error = stepError;
                     } catch (Exception e) {
-                        error = e;
+                        error = stepError ?? e;
                     } finally {
                         done.Set();
                     }
@@ -81,7 +85,10 @@ namespace Tests
 
         public static T Field<T>(object owner, string name)
         {
-            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
+            Type type = owner.GetType();
+            while (type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) == null)
+                type = type.BaseType;
+            return (T)type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
         }
 
         public static void Call(object owner, string method, params object[] args)
@@ -99,16 +106,24 @@ namespace Tests
 
         private static void Answer(object sender, EventArgs e)
         {
+            seen.RemoveWhere(f => !f.Visible);   // a dialog shown again (Mono keeps a file dialog's form) is new again
             foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) {
                 if (!form.Visible || !form.Modal || !seen.Add(form))
                     continue;
                 PropertyInfo message = form.GetType().GetProperty("UIAMessage", BindingFlags.Instance | BindingFlags.NonPublic);
                 if (message != null)
                     Messages.Add((string)message.GetValue(form));
-                if (steps.Count > 0)
-                    steps.Dequeue()(form);
-                else
-                    form.DialogResult = message != null ? DialogResult.OK : DialogResult.Cancel;
+                Action<Form> step = steps.Count > 0 ? steps.Dequeue() : (f => f.DialogResult = message != null ? DialogResult.OK : DialogResult.Cancel);
+                // Posted, not run in the tick, so that the timer answers the dialogs the step opens.
+                form.BeginInvoke((Action)(() => {
+                    try {
+                        step(form);
+                    } catch (Exception error) {
+                        // A failed step fails the test; its dialog is cancelled so that the test ends.
+                        stepError = stepError ?? error;
+                        form.DialogResult = DialogResult.Cancel;
+                    }
+                }));
             }
         }
     }
