@@ -612,13 +612,15 @@ namespace BEHCCDC32 {
                         saveFileDialog1.FileName.Length > 0) {
 
 
-                        BEHC32Client.BEHCVC32Client.DocumentOutputFormat format = BEHC32Client.BEHCVC32Client.DocumentOutputFormat.Html;
+                        // The access record below takes its format from the chosen filter.
+                        BEHC32Client.BEHCVC32Client.DocumentOutputFormat format = new BEHC32Client.BEHCVC32Client.DocumentOutputFormat[] {
+                            BEHC32Client.BEHCVC32Client.DocumentOutputFormat.Pdf, BEHC32Client.BEHCVC32Client.DocumentOutputFormat.Html,
+                            BEHC32Client.BEHCVC32Client.DocumentOutputFormat.Xml }[saveFileDialog1.FilterIndex - 1];
 
                         // the following handles the case that the user has put the correct extension on the file name (or did not need to),
                         Regex endsWithSuffix = new Regex(@"(?<1>\.(pdf|html|xml|txt))$");
-                        // A recognised extension means the name is kept as typed, and format stays
-                        // Html for the access record below. Only an unrecognised name gets an
-                        // extension appended and its format set from the chosen filter.
+                        // A recognised extension means the name is kept as typed. Only an
+                        // unrecognised name gets the chosen filter's extension appended.
                         Match m = endsWithSuffix.Match(saveFileDialog1.FileName.ToLower());
 
                         if (!m.Success) { // user did not enter one of the defaults when saving file
