@@ -69,8 +69,8 @@ namespace BEHCCDC32
                         File.Delete(fileNameToDelete + ".xml");
                     }
                     fileNameToDelete = (top.IsCareView ? "C:\\c32\\S" + top.gSession.SessionID + "_xml-" : "C:\\c32\\xml-") + msgIdUniquePart;
-                    if (File.Exists(fileNameToDelete)) {
-                        File.Delete(fileNameToDelete);
+                    if (File.Exists(fileNameToDelete + ".html")) {
+                        File.Delete(fileNameToDelete + ".html");
                     }
                     if( disposing && components != null ) {
 					    components.Dispose();
