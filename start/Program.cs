@@ -35,6 +35,8 @@ namespace Start
             foreach (string arg in args)
                 options[arg.Split('=')[0].ToLowerInvariant()] = arg.Substring(arg.IndexOf('=') + 1);
 
+            // As a host does, a failure in the viewer's event handlers is shown, not fatal (Mono's Print throws).
+            Application.ThreadException += (s, e) => MessageBox.Show(e.Exception.Message, "Start", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             PatientClass patient = new PatientClass();
             SetPatient(patient, int.Parse(options["patient"]));
             UserClass user = new UserClass { Handle = 1, Name = "DEMO,USER" };
