@@ -45,7 +45,8 @@ namespace Start
             SessionClass session = new SessionClass(Process.GetCurrentProcess().Id.ToString(), patient, user, encounter,
                 new SiteClass { AgencyCode = options["agency"] });
 
-            BEHC32Traffic service = new BEHC32Traffic(session, serverType.RpcServer, options["local"]) { URL = options["url"] };
+            // The servers are seeded at their own address, whatever URL the viewer is given.
+            BEHC32Traffic service = new BEHC32Traffic(session, serverType.RpcServer, options["local"]) { URL = "http://localhost/behc32" };
             foreach (string pid in new[] { options["patient"], options["switch"] }) {
                 if (pid.Length == 0)
                     continue;
