@@ -65,18 +65,10 @@ namespace Start
 
             bool done = false;
             ApplicationContext host = new ApplicationContext();
-            BEHCCDC32Comp viewer = new BEHCCDC32Comp(OpModeType.C32, options["url"], session, options["local"], () => {
+            BEHCCDC32Comp viewer = OpenViewer(session, options["url"], options["local"], () => {
                 done = true;
                 host.ExitThread();
-            });
-            // Mono shrinks an auto-sized form to a single pixel: the host keeps the viewer at its designed size.
-            viewer.AutoSize = false;
-            viewer.Size = viewer.MinimumSize;
-            // The host's window holds the viewer, so its handle exists before Begin (Close hides it then).
-            IntPtr viewerWindow = viewer.Handle;
-            patient.Connect(viewer);
-            user.Connect(viewer);
-            encounter.Connect(viewer);
+            }, patient, user, encounter);
             if (options["switch"].Length > 0) {
                 Timer switchTimer = new Timer { Interval = 3000 };
                 switchTimer.Tick += (s, e) => {
@@ -90,6 +82,25 @@ namespace Start
             if (!done)
                 Application.Run(host);
             viewer.Dispose();
+        }
+
+        /// <summary>
+        /// The host's part in making the viewer: its window at the designed size, joined to the
+        /// events of the patient, user and encounter services.
+        /// </summary>
+        public static BEHCCDC32Comp OpenViewer(ICSS_Session session, string url, string localIpPort, BEHCCDC32Comp.SetCompleteType done,
+            PatientClass patient, UserClass user, EncounterClass encounter)
+        {
+            BEHCCDC32Comp viewer = new BEHCCDC32Comp(OpModeType.C32, url, session, localIpPort, done);
+            // Mono shrinks an auto-sized form to a single pixel: the host keeps the viewer at its designed size.
+            viewer.AutoSize = false;
+            viewer.Size = viewer.MinimumSize;
+            // The host's window holds the viewer, so its handle exists before Begin (Close hides it then).
+            IntPtr viewerWindow = viewer.Handle;
+            patient.Connect(viewer);
+            user.Connect(viewer);
+            encounter.Connect(viewer);
+            return viewer;
         }
 
         private static void SetPatient(PatientClass patient, int handle)

@@ -28,13 +28,7 @@ namespace Tests
             Session = new SessionClass("77", Patient, User, encounter, new SiteClass { AgencyCode = agency });
             Service = new BEHC32Traffic(Session, serverType.RpcServer, "localhost:8181") { URL = "http://localhost/behc32" };
             Service.GenerateFullDocumentForPatient(PatientId);
-            Viewer = new BEHCCDC32Comp(OpModeType.C32, Service.URL, Session, "localhost:8181", () => DoneCalls++);
-            Viewer.AutoSize = false;
-            Viewer.Size = Viewer.MinimumSize;
-            IntPtr viewerWindow = Viewer.Handle;
-            Patient.Connect(Viewer);
-            User.Connect(Viewer);
-            encounter.Connect(Viewer);
+            Viewer = Start.Program.OpenViewer(Session, Service.URL, "localhost:8181", () => DoneCalls++, Patient, User, encounter);
         }
 
         public string PatientId { get { return Patient.Handle.ToString(); } }

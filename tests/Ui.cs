@@ -101,6 +101,10 @@ namespace Tests
         {
             Field<ComboBox>(dialog, "fileTypeComboBox").SelectedIndex = filterIndex - 1;
             Field<ComboBox>(dialog, "fileNameComboBox").Text = fileName;
+            // Mono lists the folder on a thread that fails the process if the dialog closes first.
+            Thread lister = Field<Thread>(Field<object>(Field<object>(dialog, "mwfFileView"), "vfs"), "worker");
+            WaitFor(() => lister == null || !lister.IsAlive, "the file dialog's folder listing");
+            Application.DoEvents();
             Field<Button>(dialog, "openSaveButton").PerformClick();
         }
 
