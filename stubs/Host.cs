@@ -64,10 +64,11 @@ namespace CIA_CSS
         /// </summary>
         public void FireEvent(string eventType, string eventStub)
         {
+            string name = eventType.Split('.')[0];
             List<ICSS_SessionEvents> sinks = new List<ICSS_SessionEvents>();
             lock (subscriptions) {
                 foreach (KeyValuePair<string, ICSS_SessionEvents> s in subscriptions)
-                    if (string.Equals(s.Key, eventType.Split('.')[0], StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(s.Key, name, StringComparison.OrdinalIgnoreCase))
                         sinks.Add(s.Value);
             }
             foreach (ICSS_SessionEvents sink in sinks)
