@@ -1,13 +1,15 @@
 // Stand-in browser engine (assembly mono-webkit), which Mono's WebBrowser loads when
-// MONO_BROWSER_ENGINE=webkit; Mono has no HTML engine here. It draws nothing and renders no
-// page: a load that WinForms starts or stops finishes at once, so IsBusy settles, and the HTML
-// set through DocumentText is kept and read back. Whatever else the interface offers throws
-// NotSupportedException.
+// MONO_BROWSER_ENGINE=webkit; Mono has no HTML engine here. It draws nothing: a load that
+// WinForms starts or stops finishes at once, so IsBusy settles. It keeps the page it is given,
+// as an engine that renders it would: the HTML read from the DocumentStream is the document's
+// HTML that DocumentText returns, until text set through DocumentText replaces it. Whatever else
+// the interface offers throws NotSupportedException.
 using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Text;
 using Mono.WebBrowser;
 using Mono.WebBrowser.DOM;
 
@@ -17,6 +19,7 @@ namespace Mono.WebKit
     public class WebBrowser : IWebBrowser
     {
         private string documentHtml = string.Empty;
+        private Stream pageTaken;
         private readonly INavigation navigation;
         private readonly IDocument document;
 
@@ -29,10 +32,11 @@ namespace Mono.WebKit
                 return false;
             }).GetTransparentProxy();
             IElement documentElement = (IElement)new Part(typeof(IElement), (name, args) => {
+                if (name != "get_OuterHTML" && name != "set_OuterHTML")
+                    throw new NotSupportedException(name);
+                TakePage();
                 if (name == "set_OuterHTML")
                     documentHtml = (string)args[0];
-                else if (name != "get_OuterHTML")
-                    throw new NotSupportedException(name);
                 return documentHtml;
             }).GetTransparentProxy();
             document = (IDocument)new Part(typeof(IDocument), (name, args) => {
@@ -43,24 +47,37 @@ namespace Mono.WebKit
         }
 
         /// <summary>
-        /// Tells WinForms that the load finished. WinForms then reads the DocumentStream's Length
-        /// and Position, which the viewer's CryptoStream cannot give (nor a null stream): the page
-        /// is not rendered, and that failure stays here. The stream is first read to its end and
-        /// dropped, as an engine that renders it would read it, so that the viewer can close it.
+        /// Tells WinForms that the load finished, once the page is taken. WinForms then reads the
+        /// DocumentStream's Length and Position, which the viewer's CryptoStream cannot give (nor
+        /// a null stream): that failure stays here, since the page is already kept.
         /// </summary>
         private void FinishLoad()
         {
             if (LoadFinished == null)
                 return;
-            FieldInfo data = LoadFinished.Target.GetType().GetField("data", BindingFlags.Instance | BindingFlags.NonPublic);
-            Stream stream = data == null ? null : data.GetValue(LoadFinished.Target) as Stream;
-            if (stream != null && stream.CanRead && !stream.CanSeek)
-                stream.CopyTo(Stream.Null);
+            TakePage();
             try {
                 LoadFinished(this, new LoadFinishedEventArgs("about:blank"));
             } catch (NotSupportedException) {
             } catch (NullReferenceException) {
             }
+        }
+
+        /// <summary>
+        /// Reads the DocumentStream that WinForms holds for this engine to its end, once, and keeps
+        /// its HTML as the document's; the viewer closes the stream itself.
+        /// </summary>
+        private void TakePage()
+        {
+            if (LoadFinished == null)
+                return;
+            FieldInfo data = LoadFinished.Target.GetType().GetField("data", BindingFlags.Instance | BindingFlags.NonPublic);
+            Stream stream = data == null ? null : data.GetValue(LoadFinished.Target) as Stream;
+            if (stream == null || stream == pageTaken || !stream.CanRead)
+                return;
+            pageTaken = stream;
+            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8, true, 4096, true))
+                documentHtml = reader.ReadToEnd();
         }
 
         public bool Load(IntPtr handle, int width, int height) { return true; }
