@@ -6,6 +6,10 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using BEHC32Client;
 using BEHC32Viewer;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Content;
+using PdfSharp.Pdf.Content.Objects;
+using PdfSharp.Pdf.IO;
 using Xunit;
 
 namespace Tests
@@ -50,7 +54,6 @@ namespace Tests
             Ui.Run(() => {
                 using (TestHost host = new TestHost()) {
                     host.Open();
-                    host.C32.C32Browser.DocumentText = "<html><body><p>Problem list</p></body></html>";
                     string saved = Save(host, "summary.pdf", 1, pdf => {
                         pdf.txtPassword.Text = "secret";
                         pdf.cmbEncryption.SelectedIndex = 2;
@@ -60,6 +63,8 @@ namespace Tests
                     Assert.EndsWith("summary.pdf", saved);
                     Assert.Matches(@"/V 5\b", pdfText);
                     Assert.Equal(0, int.Parse(Regex.Match(pdfText, @"/P (-?\d+)").Groups[1].Value) & 4);
+                    using (PdfDocument pdf = PdfReader.Open(saved, "secret", PdfDocumentOpenMode.Import))
+                        Assert.Contains(ContentReader.ReadContent(pdf.Pages[0]).OfType<COperator>(), o => o.OpCode.Name == "Tj" && ((CString)o.Operands[0]).Value == "id: extension=" + host.PatientId);
                     Assert.Equal(host.C32.msgIdUniquePart + "^" + host.PatientId + "^File^Pdf", LastAccess());
                 }
             });
@@ -80,13 +85,14 @@ namespace Tests
         }
 
         [Fact]
-        public void SaveAsHtmlWritesTheBrowsersTextAndRecordsAnHtmlAccess()
+        public void SaveAsHtmlWritesTheShownDocumentAndRecordsAnHtmlAccess()
         {
             Ui.Run(() => {
                 using (TestHost host = new TestHost()) {
                     host.Open();
-                    host.C32.C32Browser.DocumentText = "<html><body>Shown page</body></html>";
-                    Assert.Equal("<html><body>Shown page</body></html>", File.ReadAllText(Save(host, "page.html", 2)));
+                    string page = File.ReadAllText(Save(host, "page.html", 2));
+                    Assert.StartsWith("<html><body><h1>ClinicalDocument</h1>", page);
+                    Assert.Contains("<p><b>id:</b> extension=" + host.PatientId + "</p>", page);
                     Assert.Equal(host.C32.msgIdUniquePart + "^" + host.PatientId + "^File^Html", LastAccess());
                 }
             });

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Windows.Forms;
 using BEHC32Client.BEHCVC32Client;
@@ -108,10 +109,11 @@ namespace Tests
                     WebBrowser shown = host.C32.C32Browser;
                     host.C32.rdbShowXml.PerformClick();
                     Assert.NotSame(shown, host.C32.C32Browser);
-                    Assert.Empty(Ui.Messages);
-                    File.Delete("C:\\c32\\" + host.C32.msgIdUniquePart + ".html");
+                    string xmlPage = host.C32.C32Browser.DocumentText;
+                    Assert.Equal("<html><body><pre>" + WebUtility.HtmlEncode(host.C32.GetXmlFile()) + "</pre></body></html>", xmlPage);
                     host.C32.rdbShowHtml.PerformClick();
-                    Assert.Contains(Ui.Messages, m => m.Contains(host.C32.msgIdUniquePart + ".html") && !m.Contains("xml-"));
+                    Assert.StartsWith("<html><body><h1>ClinicalDocument</h1>", host.C32.C32Browser.DocumentText);
+                    Assert.Empty(Ui.Messages);
                 }
             });
         }
