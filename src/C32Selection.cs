@@ -393,8 +393,8 @@ namespace BEHCCDC32
             {
 				rowIndx = dgvDocSelection.Rows.Add();
                 FormatDocumentRow(inf, rowIndx);
-				// Rows are added in order with none removed, so the grid row index doubles as the
-				// holdInfo index; UpdatedInfo relies on this pairing.
+				// Rows are added in order with none removed, so a row's index is its holdInfo index
+				// until the grid is sorted; the row's Tag (its document) finds the entry after that.
 				holdInfo[rowIndx] = inf;
 			}
         }
@@ -402,6 +402,12 @@ namespace BEHCCDC32
 
 		private void dgvDocSelection_CellClick(object sender, DataGridViewCellEventArgs e)
 		{
+			// A click on a column header (row -1) picks no document.
+			if (e.RowIndex < 0)
+			{
+				return;
+			}
+
 			// The selected row is found by scanning rather than from e.RowIndex; with no row
 			// selected the scan runs past the end and falls back to row 0.
 			selectedIndex = 0;
@@ -439,7 +445,7 @@ namespace BEHCCDC32
 					// The rebuild always asks for a full document for the patient whatever row was
 					// clicked; the grid row and its holdInfo entry both take the rebuilt document.
 					DocumentInformation updatedInfo = traffic.GenerateFullDocumentForPatient(patientId);
-					holdInfo[updateIndex] = updatedInfo;
+					holdInfo[Array.IndexOf(holdInfo, dgvDocSelection.Rows[updateIndex].Tag)] = updatedInfo;
 					FormatDocumentRow(updatedInfo, updateIndex);                    
 					dgvDocSelection.Update();
 					btnSelectExit.Enabled = true;
@@ -448,6 +454,8 @@ namespace BEHCCDC32
 			}
 			else
 			{
+				// The caller indexes UpdatedInfo, whose order the grid loses once it is sorted.
+				selectedIndex = Array.IndexOf(holdInfo, dgvDocSelection.Rows[selectedIndex].Tag);
 				DialogResult = DialogResult.OK;
 				this.Close();
 			}
@@ -583,6 +591,7 @@ namespace BEHCCDC32
 		private void FormatDocumentRow(DocumentInformation info, int ndx)
 		{
             DocumentInfoView display = new DocumentInfoView(info);
+            dgvDocSelection.Rows[ndx].Tag = info;
             dgvDocSelection.Rows[ndx].Cells["colDescription"].Value = display.Description;
             dgvDocSelection.Rows[ndx].Cells["colSize"].Value = display.PayloadSize;
             dgvDocSelection.Rows[ndx].Cells["colPatientId"].Value = display.PatientId;

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -36,15 +37,16 @@ namespace Tests
                         Assert.Equal(new object[] { "Rebuild", "" }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[buttons].Value));
                         Assert.Equal("Yes", grid.Rows[0].Cells["colDocumentTypeSpecified"].Value);
                         string external = Held(form)[1].DocumentId;
-                        ViewerTests.PickRow((C32Selection)form, 1, buttons);
+                        grid.Sort(grid.Columns["colDescription"], ListSortDirection.Descending);
+                        ViewerTests.PickRow((C32Selection)form, 0, buttons);
                         Assert.Equal(external, Held(form)[1].DocumentId);
                         Assert.True(form.Visible);
                         string earlier = Held(form)[0].DocumentId;
-                        ViewerTests.PickRow((C32Selection)form, 0, buttons);
+                        ViewerTests.PickRow((C32Selection)form, 1, buttons);
                         rebuilt = Held(form)[0].DocumentId;
                         Assert.NotEqual(earlier, rebuilt);
-                        Assert.Equal(rebuilt, grid.Rows[0].Cells["colId"].Value);
-                        ViewerTests.PickRow((C32Selection)form, 0);
+                        Assert.Equal(rebuilt, grid.Rows[1].Cells["colId"].Value);
+                        ViewerTests.PickRow((C32Selection)form, 1);
                     });
                     host.Open();
                     Assert.Contains("<id extension=\"" + rebuilt + "\"/>", host.C32.GetXmlFile());

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -76,8 +77,12 @@ namespace Tests
                         Encoding.UTF8.GetBytes("<ContinuityOfCareRecord><Body>Uploaded</Body></ContinuityOfCareRecord>"));
                     int rows = 0;
                     Ui.Next(form => {
-                        rows = Ui.Field<DataGridView>(form, "dgvDocSelection").Rows.Count;
-                        PickRow((C32Selection)form, 1);
+                        DataGridView grid = Ui.Field<DataGridView>(form, "dgvDocSelection");
+                        rows = grid.Rows.Count;
+                        grid.Sort(grid.Columns["colDescription"], ListSortDirection.Descending);
+                        Ui.Call(form, "dgvDocSelection_CellClick", grid, new DataGridViewCellEventArgs(0, -1));
+                        Assert.Equal(DialogResult.None, form.DialogResult);
+                        PickRow((C32Selection)form, 0);
                     });
                     host.Open();
                     Assert.Equal(2, rows);
