@@ -256,8 +256,8 @@ namespace BEHCCDC32 {
         /// <param name="showdone">called when the viewer is closed</param>
         public BEHCCDC32Comp(OpModeType opj, string site,
             CIA_CSS.ICSS_Session session, string localIpPort, SetCompleteType showdone) {
-            // Any failure below is only shown to the user. Services that were not reached stay
-            // null, and c32 is then never created.
+            // Any failure below is shown to the user and then thrown to the host, so no
+            // half-built viewer is returned.
             try {
                 InitializeComponent();
                 // for CCRS preview - http://stackoverflow.com/questions/4375155/c-sharp-resize-usercontrol-to-fit-parentform-the-minimal-possible
@@ -305,6 +305,7 @@ namespace BEHCCDC32 {
                     c32 = new C32Control(this);
              } catch (System.Exception e) {
                 MessageBox.Show(e.Message, "BEHCCDC32Comp: C32 Viewer Constructor Exception", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                throw;
             }
         }
 

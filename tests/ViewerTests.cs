@@ -55,6 +55,15 @@ namespace Tests
         }
 
         [Fact]
+        public void AFailedConstructionIsShownAndThrownToTheHost()
+        {
+            Ui.Run(() => {
+                Assert.Throws<IndexOutOfRangeException>(() => new TestHost(""));
+                Assert.Single(Ui.Messages);
+            });
+        }
+
+        [Fact]
         public void BeginWithNoPatientSelectedSaysSoAndCloses()
         {
             Ui.Run(() => {
