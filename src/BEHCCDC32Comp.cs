@@ -417,10 +417,10 @@ namespace BEHCCDC32 {
             // Callbacks arriving on a foreign thread are marshalled to the UI thread. The lock
             // serialises concurrent callbacks while they wait on Invoke.
             if (this.InvokeRequired) {      // called from a thread created outside the.Net context
-                Monitor.Enter(this);
-                SizerDelegate d = new SizerDelegate(BEHCCDC32Comp_Resize);
-                this.Invoke(d, new object[] { sender, e });
-                Monitor.Exit(this);
+                lock (this) {
+                    SizerDelegate d = new SizerDelegate(BEHCCDC32Comp_Resize);
+                    this.Invoke(d, new object[] { sender, e });
+                }
             } else {                        // on same thread: CCOW is absent
                 // On the UI thread the form takes the sender's size. REFRESH passes the form
                 // itself as sender.
@@ -431,10 +431,10 @@ namespace BEHCCDC32 {
 
         void CIA_CSS.ICSS_SessionEvents.EventCallback(string eventType, string eventStub) {
             if (this.InvokeRequired) {      // called from a thread created outside the Control context
-                Monitor.Enter(this);
-                evc d = new evc(DoEvent);
-                this.Invoke(d, new object[] { eventType, eventStub });
-                Monitor.Exit(this);
+                lock (this) {
+                    evc d = new evc(DoEvent);
+                    this.Invoke(d, new object[] { eventType, eventStub });
+                }
             } else                   // on same thread: CCOW is absent 
                 DoEvent(eventType, eventStub);
         }
@@ -466,10 +466,10 @@ namespace BEHCCDC32 {
         }
         void CSS_Patient.ICSS_PatientEvents.Committed() {
             if (this.InvokeRequired) {      // called from a thread created outside the Control context
-                Monitor.Enter(this);
-                CssToThisDelegate d = new CssToThisDelegate(DoPatientCommit);
-                this.Invoke(d, new object[] { });
-                Monitor.Exit(this);
+                lock (this) {
+                    CssToThisDelegate d = new CssToThisDelegate(DoPatientCommit);
+                    this.Invoke(d, new object[] { });
+                }
             } else                    // on same thread: CCOW is absent 
                 DoPatientCommit();
         }
@@ -513,10 +513,10 @@ namespace BEHCCDC32 {
         }
         void CSS_Encounter.ICSS_EncounterEvents.Committed() {
             if (this.InvokeRequired) {      // called from a thread created outside the Control context
-                Monitor.Enter(this);
-                CssToThisDelegate d = new CssToThisDelegate(DoEncounterCommit);
-                this.Invoke(d, new object[] { });
-                Monitor.Exit(this);
+                lock (this) {
+                    CssToThisDelegate d = new CssToThisDelegate(DoEncounterCommit);
+                    this.Invoke(d, new object[] { });
+                }
             } else                   // on same thread: CCOW is absent 
                 DoEncounterCommit();
         }

@@ -93,7 +93,18 @@ namespace Tests
                     string shown = host.C32.msgIdUniquePart;
                     host.Session.FireEvent("refresh", "");
                     Assert.Equal(host.Viewer.MinimumSize, host.Viewer.Size);
-                    new Thread(() => host.Session.FireEvent("C32ERROR.Viewer", "1^500^Service down")).Start();
+                    Exception thrown = null;
+                    Thread failing = new Thread(() => {
+                        try {
+                            host.Session.FireEvent("C32Data", "");
+                        } catch (Exception e) {
+                            thrown = e;
+                        }
+                    }) { IsBackground = true };
+                    failing.Start();
+                    Ui.WaitFor(() => !failing.IsAlive, "the failed event from another thread");
+                    Assert.NotNull(thrown);
+                    new Thread(() => host.Session.FireEvent("C32ERROR.Viewer", "1^500^Service down")) { IsBackground = true }.Start();
                     Ui.WaitFor(() => host.Status == "Error: 500 - Service down", "the error from another thread");
                     Assert.Equal("", host.C32.msgIdUniquePart);
                     host.Session.FireEvent("c32data.Viewer", "1^" + shown + "^" + host.PatientId);
