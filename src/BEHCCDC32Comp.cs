@@ -648,16 +648,15 @@ namespace BEHCCDC32 {
                         // PrintComplete method will do a partial tracking if the user presses file save **and** does not print
                         c32.traffic.ShowDocumentAccess(this.c32.msgIdUniquePart,this.gPatient.Handle.ToString(), BEHC32Client.BEHCVC32Client.DocumentOutputDestination.File, format);
 
-                        // OpenFile creates or truncates the chosen file, even for the PDF path,
-                        // where the stream is closed unused.
-                        Stream fileToSave = saveFileDialog1.OpenFile();
+                        // OpenFile creates or truncates the chosen file. The PDF path takes no
+                        // stream, so a file it does not write keeps its contents.
+                        Stream fileToSave = saveFileDialog1.FilterIndex == 1 ? Stream.Null : saveFileDialog1.OpenFile();
 
                         switch (saveFileDialog1.FilterIndex) {
                             case 1: // by pdf - the  intent of this button is to save a document - if the pdf functionality is available, the pdf save will lose the information associated with the csh drop down box: in general, if the user has chosen to look at a .txt file, a save to pdf will lose that information
                                 {
-                                    // OpenFile has already created the target file. It is closed
-                                    // here because the converter writes the PDF by file name, not
-                                    // through this stream.
+                                    // The converter writes the PDF by file name, not through
+                                    // this stream.
                                     fileToSave.Close();
                                     BEHCCDPdf pdfInfo = new BEHCCDPdf();
                                     try {

@@ -85,6 +85,18 @@ namespace Tests
         }
 
         [Fact]
+        public void CancelledPdfOptionsLeaveAnExistingFileAsItWas()
+        {
+            Ui.Run(() => {
+                using (TestHost host = new TestHost()) {
+                    host.Open();
+                    File.WriteAllText("kept.pdf", "earlier contents");
+                    Assert.Equal("earlier contents", File.ReadAllText(Save(host, "kept.pdf", 1)));
+                }
+            });
+        }
+
+        [Fact]
         public void SaveAsHtmlWritesTheShownDocumentAndRecordsAnHtmlAccess()
         {
             Ui.Run(() => {
