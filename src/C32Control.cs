@@ -492,9 +492,10 @@ namespace BEHCCDC32
                         browserPostSent = false;
                         browserForceRepost = false;
                         C32Browser.Stop();
-                        do
+                        while (C32Browser.IsBusy)
                         {
-                        } while (C32Browser.IsBusy);
+                            Application.DoEvents();    // the browser ends its load only while messages are pumped
+                        }
                         this.Controls.Remove(C32Browser);
                         C32Browser.DocumentStream = null;
                         C32Browser.Dispose();
