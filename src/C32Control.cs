@@ -272,6 +272,8 @@ namespace BEHCCDC32
         private string GetDecryptedFile(string keyPart, string ivPart, string fileName)
         {
             DESCryptoServiceProvider des = null;
+            FileStream encryptedFile = null;    // its own streams: the fields hold the browser's
+            CryptoStream decryptStream = null;
             byte[] buffer = null;
             int bytesRead = 0;
             try {
